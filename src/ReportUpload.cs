@@ -599,7 +599,7 @@ internal static class ReportUpload
         body.AppendLine("- Kind: " + upload.Kind + (upload.Kind == KindLast ? " (the client's report from its previous session)" : ""));
         if (upload.Note.Length > 0) body.AppendLine("- Note: " + upload.Note);
         // A positive offset means the client clock is ahead of the server.
-        body.AppendLine("- Received " + now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) + " UTC. Client clock " + upload.ClientUtc.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) + " UTC, offset " + (upload.ClientUtc - now).TotalSeconds.ToString("+0;-0", CultureInfo.InvariantCulture) + " s.");
+        body.AppendLine("- Received " + now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) + " UTC. Client clock " + upload.ClientUtc.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) + " UTC, offset " + (upload.ClientUtc - now).TotalSeconds.ToString("+0;-0;0", CultureInfo.InvariantCulture) + " s.");
         body.AppendLine("- Upload: " + upload.Compressed + " bytes compressed, " + Encoding.UTF8.GetByteCount(upload.Text) + " bytes of text.").AppendLine();
         body.AppendLine("---").AppendLine().Append(upload.Text.TrimEnd()).AppendLine().AppendLine();
         body.AppendLine("---").AppendLine().AppendLine("# Server report at receipt").AppendLine().Append(server);

@@ -394,8 +394,8 @@ namespace DiagLayer
             // A null result from the bridge is reported as not installed. An inactive one is
             // reported without its counters.
             string verdict = idle == null ? "not installed"
-                : !idle.Value.active ? "inactive on this peer"
-                : idle.Value.settled + " settled now, skipped " + idle.Value.skipped + " of " + idle.Value.total + " checks since start";
+                : !idle.Value.Skip ? "inactive on this peer"
+                : totals.Settled + " settled now, skipped " + idle.Value.Skipped + " of " + (idle.Value.Sent + idle.Value.Skipped) + " checks since start";
             lines.Add("synced objects: " + totals.Count + " loaded; owner self " + totals.Self + ", server " + totals.Server +
                 ", other " + totals.Other + ", none " + totals.None + "; bodies " + totals.Bodies + ", sleeping " + totals.Sleeping +
                 "; floating " + totals.Floating + ", in liquid " + totals.InLiquid + "; idle sync: " + verdict);
