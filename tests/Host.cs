@@ -97,7 +97,7 @@ internal sealed class ServerProcess : IDisposable
 
     internal string Submissions => Path.Combine(Root, "BepInEx", "DiagLayer", "submissions");
 
-    internal void Type(string line) => process.StandardInput.WriteLine(line);
+    internal void Signal(string name) => Process.Start("kill", "-" + name + " " + process.Id).WaitForExit();
 
     internal void Wait(string text)
     {

@@ -26,10 +26,10 @@ public sealed class NetworkTests
 
     // Connects a client and runs a few frames past the server's peer-ready row, by which time the
     // accept answer sent just before that row has arrived.
-    static StringBuilder Join(ServerProcess server)
+    static StringBuilder Join(ServerProcess server, params string[] settings)
     {
         int before = Count(Events(server.Root), "peer-ready"), frames = 0;
-        var log = Hosts.Client(Hosts.Root(), server.Port);
+        var log = Hosts.Client(Hosts.Root(settings), server.Port);
         Hosts.Until(() => Count(Events(server.Root), "peer-ready") > before && ++frames > 10);
         return log;
     }
@@ -87,6 +87,36 @@ public sealed class NetworkTests
             var log = Join(server);
             Hosts.Type(log, "/dl_mark", "this server doesn't collect reports, so the report stays on this computer");
             Assert.False(Directory.Exists(server.Submissions));
+        }
+        finally { Example.Host.Stop(); }
+    }
+
+    [Fact]
+    public void SendOffKeepsTheReportOnTheClient()
+    {
+        using var server = new ServerProcess();
+        try
+        {
+            var log = Join(server, "Send reports to server = false");
+            Hosts.Type(log, "/dl_mark kept", "DiagLayer: marked: kept");
+            Assert.DoesNotContain("sending the report", Hosts.Text(log));
+            Assert.False(Directory.Exists(server.Submissions));
+        }
+        finally { Example.Host.Stop(); }
+    }
+
+    [Fact]
+    public void UploadWithoutAckIsReportedUnconfirmed()
+    {
+        using var server = new ServerProcess();
+        try
+        {
+            var log = Join(server);
+            // A server that has stopped running answers nothing.
+            server.Signal("STOP");
+            Hosts.Type(log, "/dl_mark", "sending the report");
+            Hosts.Until(() => Hosts.Text(log).Contains("DiagLayer: delivery unconfirmed."), 25);
+            server.Signal("CONT");
         }
         finally { Example.Host.Stop(); }
     }

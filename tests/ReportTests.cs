@@ -23,26 +23,23 @@ public class ReportTests
 
     private static string Newest(string folder, string pattern) => File.ReadAllText(Directory.GetFiles(folder, pattern).Max(StringComparer.Ordinal));
 
+    // The marker with a note is NetworkTests.MarkerUploadIsStoredAndAcked.
     [Fact]
-    public void MarkWithAndWithoutNoteIsRecordedOnBothSides()
+    public void MarkWithoutNoteIsRecordedOnBothSides()
     {
         using var server = new ServerProcess();
         string root = Hosts.Root();
         try
         {
             var log = Connect(root, server);
-            Hosts.Type(log, "/dl_mark chest ate my wood", "report saved on the server");
-            Example.Host.Type("/dl_mark");
-            Hosts.Until(() => Count(log, "report saved on the server") == 2);
+            Hosts.Type(log, "/dl_mark", "report saved on the server");
             Assert.Contains("DiagLayer: marked.", Hosts.Text(log));
         }
         finally { Example.Host.Stop(); }
 
-        string client = File.ReadAllText(Path.Combine(Folder(root), "events.tsv"));
-        Assert.Contains("\tmarker\t\twho=Ada;note=chest ate my wood\t", client);
-        Assert.Contains("\tmarker\t\twho=Ada;note=\t", client);
+        Assert.Contains("\tmarker\t\twho=Ada;note=\t", File.ReadAllText(Path.Combine(Folder(root), "events.tsv")));
         Assert.Matches("who=Ada \\(peer \\d+\\);note=\\(no note\\)", File.ReadAllText(Path.Combine(Folder(server.Root), "events.tsv")));
-        Assert.Equal(2, Directory.GetFiles(server.Submissions, "*.md").Length);
+        Assert.Single(Directory.GetFiles(server.Submissions, "*.md"));
     }
 
     [Fact]
