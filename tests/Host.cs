@@ -7,6 +7,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
 
@@ -69,6 +70,8 @@ internal static class Hosts
     {
         lock (log) return log.ToString();
     }
+
+    internal static int Count(string text, string part) => Regex.Matches(text, Regex.Escape(part)).Count;
 }
 
 // The example as a server in a process of its own, stopped by closing its input.

@@ -22,15 +22,13 @@ public sealed class NetworkTests
         return reader.ReadToEnd();
     }
 
-    static int Count(string text, string part) => Regex.Matches(text, Regex.Escape(part)).Count;
-
     // Connects a client and runs a few frames past the server's peer-ready row, by which time the
     // accept answer sent just before that row has arrived.
     static StringBuilder Join(ServerProcess server, params string[] settings)
     {
-        int before = Count(Events(server.Root), "peer-ready"), frames = 0;
+        int before = Hosts.Count(Events(server.Root), "peer-ready"), frames = 0;
         var log = Hosts.Client(Hosts.Root(settings), server.Port);
-        Hosts.Until(() => Count(Events(server.Root), "peer-ready") > before && ++frames > 10);
+        Hosts.Until(() => Hosts.Count(Events(server.Root), "peer-ready") > before && ++frames > 10);
         return log;
     }
 
@@ -131,7 +129,7 @@ public sealed class NetworkTests
             for (int sent = 1; sent <= 3; sent++)
             {
                 Example.Host.Type("/dl_mark " + sent);
-                Hosts.Until(() => Count(Hosts.Text(log), "report saved on the server") == sent);
+                Hosts.Until(() => Hosts.Count(Hosts.Text(log), "report saved on the server") == sent);
             }
             Hosts.Type(log, "/dl_mark 4", "too many reports in a short time");
             Hosts.Until(() => Events(server.Root).Contains("report-upload-rejected"));
@@ -156,13 +154,13 @@ public sealed class NetworkTests
             wrongFormat.Write(1L);
             Upload(wrongFormat);
             Upload(Pack("bogus", body));
-            Hosts.Until(() => Count(Events(server.Root), "report-upload-rejected") == 3);
+            Hosts.Until(() => Hosts.Count(Events(server.Root), "report-upload-rejected") == 3);
             Example.Host.Stop();
             Hosts.Until(() => Events(server.Root).Contains("peer-disconnected"));
 
             Join(server);
             Upload(Pack(ReportUpload.KindReport, new byte[70 * 1024]));
-            Hosts.Until(() => Count(Events(server.Root), "report-upload-rejected") == 4);
+            Hosts.Until(() => Hosts.Count(Events(server.Root), "report-upload-rejected") == 4);
             string[] reasons = Events(server.Root).Split('\n').Where(line => line.Contains("report-upload-rejected"))
                 .Select(line => line.Substring(line.IndexOf("reason=", StringComparison.Ordinal))).ToArray();
             Assert.StartsWith("reason=the report was malformed (", reasons[0]);

@@ -11,8 +11,6 @@ public class ReportTests
 {
     private static string Folder(string root) => Path.Combine(root, "BepInEx", "DiagLayer");
 
-    private static int Count(StringBuilder log, string text) => Regex.Matches(Hosts.Text(log), Regex.Escape(text)).Count;
-
     // The client once the server has told it that it takes reports.
     private static StringBuilder Connect(string root, ServerProcess server)
     {
@@ -116,7 +114,7 @@ public class ReportTests
             var log = Connect(root, server);
             Hosts.Type(log, "/dl_report last", "report saved on the server");
             Hosts.Type(log, "/dl_report last", "the previous session's report (" + name + ") was sent already.");
-            Assert.Equal(1, Count(log, "sending the report"));
+            Assert.Equal(1, Hosts.Count(Hosts.Text(log), "sending the report"));
         }
         finally { Example.Host.Stop(); }
         // Remembered across a restart too.
