@@ -298,15 +298,17 @@ namespace DiagLayer
             lines.Add("creatures within " + Number(CreatureRange) + " m: " + found.Count(entry => entry.distance <= CreatureRange) +
                 (looked.IsNone() ? "" : "; `*` marks the one the player looked at"));
             bool reported = false;
+            int listed = 0;
             // Lists the nearest CreatureLimit entries, plus the looked-at creature wherever it
             // falls in the order.
             foreach (var entry in found.Where((entry, index) => index < CreatureLimit || entry.creature.GetZDOID() == looked))
             {
                 bool mark = !looked.IsNone() && entry.creature.GetZDOID() == looked;
                 reported |= mark;
+                listed++;
                 lines.Add(CreatureLine(entry.creature, entry.distance, mark));
             }
-            if (found.Length > CreatureLimit) lines.Add("  (" + (found.Length - CreatureLimit) + " farther creatures not listed)");
+            if (found.Length > listed) lines.Add("  (" + (found.Length - listed) + " farther creatures not listed)");
             // Reached only when a creature was looked at but this peer has no instantiated
             // Character for it.
             if (looked.IsNone() || reported) return;

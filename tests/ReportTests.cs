@@ -65,6 +65,19 @@ public class ReportTests
         Assert.Contains("- Side: server", halves[1]);
         Assert.Contains("position: (0, 4.7, 0)", halves[1]);
         Assert.Contains("\treport\tAda\t", File.ReadAllText(Path.Combine(server.Submissions, "index.tsv")));
+
+        // The looked-at creature ranks 26th of 27, past the 25 listed: it is listed anyway, so only
+        // one is left out. Far from the example's world, whose creatures stay out of range.
+        var wolves = Enumerable.Range(1, 27).Select(rank =>
+        {
+            var body = new UnityEngine.GameObject("Wolf(Clone)");
+            body.transform.position = new UnityEngine.Vector3(5000 + rank, 0, 0);
+            body.AddComponent<ZNetView>();
+            return body.AddComponent<Character>();
+        }).ToArray();
+        string[] probe = WorldProbe.Capture(new UnityEngine.Vector3(5000, 0, 0), wolves[25].GetZDOID());
+        Assert.Contains(probe, line => line.StartsWith("* Wolf id=" + wolves[25].GetZDOID() + " "));
+        Assert.Contains("  (1 farther creatures not listed)", probe);
     }
 
     [Theory]
