@@ -103,7 +103,7 @@ public static class Host
     private static void Send(MonoBehaviour target, string message) =>
         target.GetType().GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.Invoke(target, null);
 
-    private static T Place<T>(string name, float x, float y, float z, Transform parent = null) where T : Component, new()
+    public static T Place<T>(string name, float x, float y, float z, Transform parent = null) where T : Component, new()
     {
         var gameObject = new GameObject(name + "(Clone)", parent);
         gameObject.transform.position = new Vector3(x, y, z);

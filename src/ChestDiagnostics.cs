@@ -172,7 +172,7 @@ namespace DiagLayer
             {
                 DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture),
                 side, severity.ToString(), Operation, kind, chest, details, extra
-            }.Select(Clean).ToArray());
+            }.Select(field => ReportUpload.Field(field ?? "")).ToArray());
             lock (gate)
             {
                 // Disable can win the race against a row from another thread.
@@ -210,7 +210,5 @@ namespace DiagLayer
             log = new StreamWriter(stream, new UTF8Encoding(false)) { AutoFlush = true };
             if (stream.Length == 0) log.WriteLine(Header);
         }
-
-        static string Clean(string field) => (field ?? "").Replace('\t', ' ').Replace('\r', ' ').Replace('\n', ' ');
     }
 }

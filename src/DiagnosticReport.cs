@@ -102,7 +102,7 @@ namespace DiagLayer
         static string Write(string prefix, string text)
         {
             // The stamp has a fixed width, so the ordinal order of the names is their time order.
-            string path = Path.Combine(ChestDiagnostics.Directory, prefix + DateTime.UtcNow.ToString("yyyyMMddTHHmmssfff", CultureInfo.InvariantCulture) + ".md");
+            string path = Path.Combine(ChestDiagnostics.Directory, prefix + DateTime.UtcNow.ToString(ReportUpload.StampFormat, CultureInfo.InvariantCulture) + ".md");
             File.WriteAllText(path, text, new UTF8Encoding(false));
             return path;
         }

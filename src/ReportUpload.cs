@@ -33,7 +33,7 @@ internal static class ReportUpload
     private const double RefillSeconds = 20;
     private const double AckSeconds = 15;
     private const string Index = "index.tsv";
-    private const string StampFormat = "yyyyMMddTHHmmssfff";
+    internal const string StampFormat = "yyyyMMddTHHmmssfff";
     private const int SuffixLength = 4;
     private static readonly string IndexHeader = TsvColumns.Header<IndexColumn>();
     private static readonly int NamePartCount = Enum.GetNames(typeof(NamePart)).Length;
@@ -618,7 +618,7 @@ internal static class ReportUpload
     /// <summary>
     /// Tabs and line breaks would split the TSV row.
     /// </summary>
-    private static string Field(string value) => value.Replace("\t", " ").Replace("\r", " ").Replace("\n", " ");
+    internal static string Field(string value) => value.Replace("\t", " ").Replace("\r", " ").Replace("\n", " ");
     private static string Clip(string value, int length) => value.Length <= length ? value : value.Substring(0, length);
 
     internal static void Clear()

@@ -381,7 +381,6 @@ public class Terminal : MonoBehaviour
     public class ConsoleEventArgs
     {
         public string[] Args;
-        public string FullLine;
         public Terminal Context;
     }
 
@@ -404,7 +403,7 @@ public class Terminal : MonoBehaviour
         string line = text.TrimStart('/').Trim();
         string[] args = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
         if (args.Length == 0) return;
-        if (commands.TryGetValue(args[0], out var command)) command.action(new ConsoleEventArgs { Args = args, FullLine = line, Context = this });
+        if (commands.TryGetValue(args[0], out var command)) command.action(new ConsoleEventArgs { Args = args, Context = this });
         else AddString("Unknown command " + args[0]);
     }
 }

@@ -68,13 +68,7 @@ public class ReportTests
 
         // The looked-at creature ranks 26th of 27, past the 25 listed: it is listed anyway, so only
         // one is left out. Far from the example's world, whose creatures stay out of range.
-        var wolves = Enumerable.Range(1, 27).Select(rank =>
-        {
-            var body = new UnityEngine.GameObject("Wolf(Clone)");
-            body.transform.position = new UnityEngine.Vector3(5000 + rank, 0, 0);
-            body.AddComponent<ZNetView>();
-            return body.AddComponent<Character>();
-        }).ToArray();
+        var wolves = Enumerable.Range(1, 27).Select(rank => Example.Host.Place<Character>("Wolf", 5000 + rank, 0, 0)).ToArray();
         string[] probe = WorldProbe.Capture(new UnityEngine.Vector3(5000, 0, 0), wolves[25].GetZDOID());
         Assert.Contains(probe, line => line.StartsWith("* Wolf id=" + wolves[25].GetZDOID() + " "));
         Assert.Contains("  (1 farther creatures not listed)", probe);
