@@ -96,7 +96,7 @@ namespace DiagLayer
         /// Null when there is no zone system or no ground was found at this point.
         /// </summary>
         private static float? Ground(Vector3 point) =>
-            ZoneSystem.instance != null && ZoneSystem.instance.GetGroundHeight(point, out float height) ? height : (float?)null;
+            ZoneSystem.instance != null && ZoneSystem.instance.GetGroundHeight(point, out float height) ? height : null;
 
         private static void Terrain(List<string> lines, Vector3 point)
         {
@@ -314,9 +314,9 @@ namespace DiagLayer
             if (looked.IsNone() || reported) return;
             // The looked-at creature was not in this peer's list. Say whether this peer knows it at all,
             // instead of silently omitting it.
-            var object_ = ZDOMan.instance == null ? null : ZDOMan.instance.GetZDO(looked);
-            lines.Add("* looked-at creature id=" + looked + ": " + (object_ == null ? "unknown to this peer" :
-                "known but not instantiated on this peer; owner=" + Owner(object_.GetOwner()) + " position=" + Text(object_.GetPosition())));
+            var zdo = ZDOMan.instance == null ? null : ZDOMan.instance.GetZDO(looked);
+            lines.Add("* looked-at creature id=" + looked + ": " + (zdo == null ? "unknown to this peer" :
+                "known but not instantiated on this peer; owner=" + Owner(zdo.GetOwner()) + " position=" + Text(zdo.GetPosition())));
         }
 
         private static string CreatureLine(Character creature, float distance, bool marked)
@@ -359,11 +359,11 @@ namespace DiagLayer
             // sits in the list.
             if (!(updater is ZSyncTransform transform) || !transform) return;
             var view = transform.GetComponent<ZNetView>();
-            var object_ = view ? view.GetZDO() : null;
+            var zdo = view ? view.GetZDO() : null;
             var scene = ZNetScene.instance;
             // The registered prefab is looked up from the ZDO's prefab hash. It is null when there
             // is no ZDO or no scene.
-            var source = object_ == null || scene == null ? null : scene.GetPrefab(object_.GetPrefab());
+            var source = zdo == null || scene == null ? null : scene.GetPrefab(zdo.GetPrefab());
             // Group under the registered prefab name, falling back to the instance name without its clone suffix.
             string name = source != null ? source.name : Utils.GetPrefabName(transform.gameObject);
             // Per-prefab counters are created the first time a name is seen.
@@ -377,7 +377,7 @@ namespace DiagLayer
             bool inLiquid = floating && floating.HaveLiquidLevel();
             bool settled = CompatBridge.IsIdleSettled(transform);
             // A transform with no ZDO is given owner 0 and lands in the none bucket.
-            var owner = Bucket(object_ == null ? 0L : object_.GetOwner());
+            var owner = Bucket(zdo == null ? 0L : zdo.GetOwner());
             Add(totals, owner, hasBody, asleep, hasFloating, inLiquid, settled);
             Add(counts, owner, hasBody, asleep, hasFloating, inLiquid, settled);
         }
