@@ -341,7 +341,7 @@ internal static class ReportUpload
         // 68 KB leaves 4 KB above CompressedLimit for the header fields.
         if (package.Size() > 68 * 1024) { error = "the report is larger than the upload limit"; return null; }
         try { return Read(package); }
-        catch (Exception error1) when (Malformed(error1)) { error = "the report was malformed (" + error1.Message + ")"; return null; }
+        catch (Exception exception) when (Malformed(exception)) { error = "the report was malformed (" + exception.Message + ")"; return null; }
     }
 
     private static string Admit(long uid)
@@ -433,8 +433,8 @@ internal static class ReportUpload
         string suffix = Guid.NewGuid().ToString("N").Substring(0, SuffixLength);
         string reference = stamp + "-" + suffix;
         string player = Clean(peer.m_playerName ?? "");
-        string host = Clean(peer.m_socket?.GetHostName() ?? "");
-        string file = SubmissionName(stamp, player, host, suffix);
+        string platformId = Clean(peer.m_socket?.GetHostName() ?? "");
+        string file = SubmissionName(stamp, player, platformId, suffix);
         string server;
         try
         {
@@ -442,8 +442,8 @@ internal static class ReportUpload
             // A failing server snapshot is written into the report instead of losing the upload.
             server = DiagnosticReport.Snapshot(false, probe);
         }
-        catch (Exception error1) { server = "The server could not build its report: " + error1 + "\n"; }
-        string content = Body(reference, upload, peer, player, host, now, server);
+        catch (Exception exception) { server = "The server could not build its report: " + exception + "\n"; }
+        string content = Body(reference, upload, peer, player, platformId, now, server);
         string full = Path.Combine(directory, file);
         string temporary = full + ".tmp";
         try
@@ -454,28 +454,28 @@ internal static class ReportUpload
             File.WriteAllText(temporary, content, new UTF8Encoding(false));
             File.Move(temporary, full);
             string index = Path.Combine(directory, Index);
-            string row = IndexRow(now, reference, upload, peer.m_uid, player, host, file);
+            string row = IndexRow(now, reference, upload, peer.m_uid, player, platformId, file);
             // The header is written only when the index doesn't exist yet.
             File.AppendAllText(index, (File.Exists(index) ? "" : IndexHeader + "\n") + row, new UTF8Encoding(false));
             Prune(directory);
             return reference;
         }
-        catch (Exception error1) when (error1 is IOException or UnauthorizedAccessException)
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {
             try { if (File.Exists(temporary)) File.Delete(temporary); }
             catch (Exception cleanup) when (cleanup is IOException or UnauthorizedAccessException) { }
-            DiagLog.Error("DiagLayer could not save a player report: " + error1);
+            DiagLog.Error("DiagLayer could not save a player report: " + exception);
             error = "the server could not write the report";
             return null;
         }
     }
 
-    private static string SubmissionName(string stamp, string player, string host, string suffix)
+    private static string SubmissionName(string stamp, string player, string platformId, string suffix)
     {
         string[] parts = new string[NamePartCount];
         parts[(int)NamePart.Stamp] = stamp;
         parts[(int)NamePart.Player] = Safe(player, 24);
-        parts[(int)NamePart.PlatformId] = Safe(host, 40);
+        parts[(int)NamePart.PlatformId] = Safe(platformId, 40);
         parts[(int)NamePart.Suffix] = suffix;
         return string.Join("-", parts) + ".md";
     }
@@ -489,14 +489,14 @@ internal static class ReportUpload
             && parts[(int)NamePart.Suffix].Length == SuffixLength && parts[(int)NamePart.Suffix].All(Uri.IsHexDigit);
     }
 
-    private static string IndexRow(DateTime now, string reference, Upload upload, long peer, string player, string host, string file)
+    private static string IndexRow(DateTime now, string reference, Upload upload, long peer, string player, string platformId, string file)
     {
         string[] fields = new string[TsvColumns.Count<IndexColumn>()];
         fields[(int)IndexColumn.ReceivedUtc] = now.ToString("O", CultureInfo.InvariantCulture);
         fields[(int)IndexColumn.Reference] = reference;
         fields[(int)IndexColumn.Kind] = upload.Kind;
         fields[(int)IndexColumn.Player] = player;
-        fields[(int)IndexColumn.PlatformId] = host;
+        fields[(int)IndexColumn.PlatformId] = platformId;
         fields[(int)IndexColumn.Peer] = peer.ToString(CultureInfo.InvariantCulture);
         fields[(int)IndexColumn.File] = file;
         fields[(int)IndexColumn.Note] = upload.Note;
@@ -527,14 +527,14 @@ internal static class ReportUpload
                 string[] names = file.Name.Split('-');
                 // The per-reporter cap groups by the sanitized platform-id part. All reporters
                 // without one share "unknown".
-                string peer = names[(int)NamePart.PlatformId];
-                int count = perReporter.TryGetValue(peer, out int found) ? found : 0;
+                string reporter = names[(int)NamePart.PlatformId];
+                int count = perReporter.TryGetValue(reporter, out int found) ? found : 0;
                 // Newest first: a file is kept only while it is within RetainedDays, its reporter
                 // has fewer than 20 kept, fewer than 200 are kept in all, and the byte total stays
                 // within 100 MB.
-                bool kept1 = string.CompareOrdinal(names[(int)NamePart.Stamp], oldest) >= 0 && count < PerReporter && kept.Count < RetainedFiles && total + file.Length <= RetainedBytes;
-                if (!kept1) delete.Add(file);
-                else { perReporter[peer] = count + 1; total += file.Length; kept.Add(file.Name); }
+                bool keep = string.CompareOrdinal(names[(int)NamePart.Stamp], oldest) >= 0 && count < PerReporter && kept.Count < RetainedFiles && total + file.Length <= RetainedBytes;
+                if (!keep) delete.Add(file);
+                else { perReporter[reporter] = count + 1; total += file.Length; kept.Add(file.Name); }
             }
             foreach (FileInfo file in delete) file.Delete();
             string index = Path.Combine(directory, Index);
@@ -548,7 +548,7 @@ internal static class ReportUpload
             File.Delete(index);
             File.Move(index + ".tmp", index);
         }
-        catch (Exception error1) when (error1 is IOException or UnauthorizedAccessException) { DiagLog.Error("DiagLayer could not prune player reports: " + error1); }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException) { DiagLog.Error("DiagLayer could not prune player reports: " + exception); }
     }
 
     private static void Ack(ZRpc rpc, long id, bool saved, string message)
@@ -590,11 +590,11 @@ internal static class ReportUpload
     /// </summary>
     private static string Clean(string value) => new string(value.Where(c => !char.IsControl(c)).ToArray()).Trim();
 
-    private static string Body(string reference, Upload upload, ZNetPeer peer, string player, string host, DateTime now, string server)
+    private static string Body(string reference, Upload upload, ZNetPeer peer, string player, string platformId, DateTime now, string server)
     {
         StringBuilder body = new();
         body.Append("# DiagLayer player report ").AppendLine(reference).AppendLine();
-        body.AppendLine("- Reporter: " + (player.Length == 0 ? "unknown" : player) + " (platform ID " + (host.Length == 0 ? "unknown" : host) + ", peer " + peer.m_uid + ")");
+        body.AppendLine("- Reporter: " + (player.Length == 0 ? "unknown" : player) + " (platform ID " + (platformId.Length == 0 ? "unknown" : platformId) + ", peer " + peer.m_uid + ")");
         body.AppendLine("- Client claims: " + (upload.Name.Length == 0 ? "no name" : upload.Name) + " (player ID " + upload.PlayerId + ")" + (upload.Name.Length > 0 && upload.Name != player ? ". This differs from the name the connection logged in with." : ""));
         body.AppendLine("- Kind: " + upload.Kind + (upload.Kind == KindLast ? " (the client's report from its previous session)" : ""));
         if (upload.Note.Length > 0) body.AppendLine("- Note: " + upload.Note);
