@@ -52,7 +52,7 @@ namespace DiagLayer
                 }
                 Player player = Player.m_localPlayer;
                 // A dedicated server has no local player, so its report carries no probe.
-                Vector3? point = player != null ? player.transform.position : (Vector3?)null;
+                Vector3? point = player != null ? player.transform.position : null;
                 ZDOID looked = player == null ? ZDOID.None : player.GetHoverCreature()?.GetZDOID() ?? ZDOID.None;
                 string[] probe = point.HasValue ? WorldProbe.Capture(point.Value, looked) : null;
                 Func<bool, string> build = compact => Snapshot(compact, probe);
